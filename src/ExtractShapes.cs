@@ -24,7 +24,7 @@ namespace quanedex
             {
                 foreach (Excel.Shape shape in ws.Shapes)
                 {
-                    if (shape.Type == Microsoft.Office.Core.MsoShapeType.msoShapeTypeMixed)
+                    if (shape.Type == Microsoft.Office.Core.MsoShapeType.msoGroup)
                         shape.Ungroup();
                 }
             }
@@ -69,7 +69,7 @@ namespace quanedex
                             obj.Activate();
                             main_wb.ActiveChart.Paste();
                             main_wb.ActiveChart.Export(
-                                in_dest + "\\" + filename + "_" + System.Guid.NewGuid().ToString() + ".jpg", "JPG", false);
+                                in_dest + System.IO.Path.DirectorySeparatorChar + filename + "_" + System.Guid.NewGuid().ToString() + ".jpg", "JPG", false);
                         }
                     }
                 

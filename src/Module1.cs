@@ -41,14 +41,13 @@ namespace quanedex
             ExtractShapes exs = new ExtractShapes();
             try
             {
-                // The "*.xls" pattern also matches ".xlsx" files, since Windows matches the
-                // short-name extension.
-                String[] xlsxs = System.IO.Directory.GetFiles(Conversions.ToString(src), "*.xls", System.IO.SearchOption.AllDirectories);
+                // The "*.xls*" pattern matches both ".xls" and ".xlsx" files.
+                String[] xlsxs = System.IO.Directory.GetFiles(Conversions.ToString(src), "*.xls*", System.IO.SearchOption.AllDirectories);
                 foreach (String xlsx in xlsxs)
                 {
                     // Maps the source file path into the mirrored destination tree; only its
                     // folder part is used.
-                    String in_src =  Strings.UCase(xlsx).Replace(Strings.UCase(Conversions.ToString(src)), Strings.UCase(Conversions.ToString(dest)));
+                    String in_src =  Strings.Replace(xlsx, Conversions.ToString(src), Conversions.ToString(dest), Compare: CompareMethod.Text);
                     String dest_path = System.IO.Path.GetDirectoryName(in_src);
 
                     // Shape export failures are handled inside run, so zipping and checksumming
@@ -69,15 +68,15 @@ namespace quanedex
                             sb.Append(b.ToString("x2")) ;
 
                         // create zip file.
-                       ZipFile zip = new ZipFile (dest_path + "\\" + filename + ".zip") ;
-                       zip.AddFile (xlsx) ;
+                       ZipFile zip = new ZipFile (dest_path + System.IO.Path.DirectorySeparatorChar + filename + ".zip") ;
+                       zip.UpdateFile (xlsx) ;
                        zip.ZipErrorAction = Ionic.Zip.ZipErrorAction.Skip ;
                        zip.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
                         zip.Save() ;
                        zip = null ;
 
                         // create md5sum file
-                       String md5file = dest_path + "\\md5.sum";
+                       String md5file = dest_path + System.IO.Path.DirectorySeparatorChar + "md5.sum";
                         if (!System.IO.File.Exists(md5file))
                         {
                             StreamWriter writer2 = new StreamWriter(md5file , false);

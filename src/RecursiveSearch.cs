@@ -27,9 +27,8 @@ namespace quanedex
                 {
                     System.Diagnostics.Debug.WriteLine(dname);
 
-                    // Paths are upper-cased before replacing so the root prefix matches regardless
-                    // of case; created folder names therefore come out upper-case.
-                    String dest_path = Strings.UCase(dname).Replace(Strings.UCase(in_src), Strings.UCase(in_dest));
+                    // The root prefix matches regardless of case; folder names keep their case.
+                    String dest_path = Strings.Replace(dname, in_src, in_dest, Compare: CompareMethod.Text);
                     if (!System.IO.Directory.Exists(dest_path))
                         System.IO.Directory.CreateDirectory(dest_path);
                 }

@@ -42,13 +42,14 @@ namespace quanedex
             if (main_wb == null )
                 main_wb = xl.Workbooks.Add();
             String src = in_src;
-            Excel.Workbook wb = xl.Workbooks.Open(src, ReadOnly: true);
-            wb.Activate();
+            Excel.Workbook wb = null;
 
             
             String filename = System.IO.Path.GetFileName(in_src);
              try
             {
+                wb = xl.Workbooks.Open(src, ReadOnly: true);
+                wb.Activate();
                  ungroup(wb);
                 Int64 i = 0;
                 
@@ -82,8 +83,11 @@ namespace quanedex
             {
                 // Marking the workbook saved lets Close skip any save prompt even after ungrouping
                 // changed it.
-                wb.Saved = true;
-                wb.Close(false);
+                if (wb != null)
+                {
+                    wb.Saved = true;
+                    wb.Close(false);
+                }
                
             }
             

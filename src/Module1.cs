@@ -50,14 +50,15 @@ namespace quanedex
                     String in_src =  Strings.Replace(xlsx, Conversions.ToString(src), Conversions.ToString(dest), Compare: CompareMethod.Text);
                     String dest_path = System.IO.Path.GetDirectoryName(in_src);
 
-                    // Shape export failures are handled inside run, so zipping and checksumming
-                    // still happen for that file.
+                    // Open and shape export failures are handled inside run, so zipping and
+                    // checksumming still happen for that file.
                     exs.run(xlsx, dest_path);
 
-                    FileStream file = new System.IO.FileStream(xlsx, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                    FileStream file = null;
 
                     try
                     {
+                        file = new System.IO.FileStream(xlsx, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
                         // The hash covers the original source file, not the zip.
                         byte[] retVal = md5Prov.ComputeHash(file);
@@ -97,7 +98,8 @@ namespace quanedex
                     }
                     finally
                     {
-                        file.Close();
+                        if (file != null)
+                            file.Close();
                     }
 
                 }

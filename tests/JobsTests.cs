@@ -143,8 +143,14 @@ namespace quanedex.Tests
             Directory.CreateDirectory(dest);
             String broken = Path.Combine(src, "broken.xlsx");
             File.WriteAllText(broken, "no zip");
+            Process.Start("ln", "-s " + Path.Combine(root, "moved.xlsx") + " " + Path.Combine(src, "gone.xlsx")).WaitForExit();
+            Directory.CreateDirectory(Path.Combine(src, "Reports"));
+            Workbook(Path.Combine(src, "Reports", "later.xlsx"));
             String message = Assert.ThrowsAny<Exception>(() => ZipFile.OpenRead(broken)).Message;
             Assert.Contains(message, Run(src, dest));
+            // The workbooks after the ones that can't be opened or read are still done.
+            Assert.Equal(new[] { Md5(broken) + " broken.xlsx" }, File.ReadAllLines(Path.Combine(dest, "md5.sum")));
+            Assert.True(File.Exists(Path.Combine(dest, "Reports", "later.xlsx.zip")));
         }
     }
 }

@@ -47,7 +47,7 @@ namespace quanedex
                 {
                     // Maps the source file path into the mirrored destination tree; only its
                     // folder part is used.
-                    String in_src =  Strings.Replace(xlsx, Conversions.ToString(src), Conversions.ToString(dest), Compare: CompareMethod.Text);
+                    String in_src =  Strings.Replace(xlsx, Conversions.ToString(src), Conversions.ToString(dest), Count: 1, Compare: CompareMethod.Text);
                     String dest_path = System.IO.Path.GetDirectoryName(in_src);
 
                     // Open and shape export failures are handled inside run, so zipping and

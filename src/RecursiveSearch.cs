@@ -27,8 +27,9 @@ namespace quanedex
                 {
                     System.Diagnostics.Debug.WriteLine(dname);
 
-                    // The root prefix matches regardless of case; folder names keep their case.
-                    String dest_path = Strings.Replace(dname, in_src, in_dest, Compare: CompareMethod.Text);
+                    // Only the root prefix is replaced, matched regardless of case; folder names keep
+                    // their case.
+                    String dest_path = Strings.Replace(dname, in_src, in_dest, Count: 1, Compare: CompareMethod.Text);
                     if (!System.IO.Directory.Exists(dest_path))
                         System.IO.Directory.CreateDirectory(dest_path);
                 }

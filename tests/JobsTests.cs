@@ -95,26 +95,28 @@ namespace quanedex.Tests
         public void MirrorsTheFolderTree()
         {
             Directory.CreateDirectory(Path.Combine(src, "Reports", "2024"));
+            Directory.CreateDirectory(Path.Combine(src, "Reports", "src"));
             Directory.CreateDirectory(Path.Combine(src, "Empty"));
             Directory.CreateDirectory(dest);
-            Run(src, dest);
-            Assert.Equal(new[] { "Empty", "Reports", Path.Combine("Reports", "2024") },
+            Run("src", "dest");
+            Assert.Equal(new[] { "Empty", "Reports", Path.Combine("Reports", "2024"), Path.Combine("Reports", "src") },
                 Directory.GetDirectories(dest, "*", SearchOption.AllDirectories).Select(d => d.Substring(dest.Length + 1)).OrderBy(d => d));
         }
 
-        // Shapes, zip and md5.sum, over two runs with the workbook changed between them.
+        // Shapes, zip and md5.sum, over two runs with the workbook changed between them, in a
+        // subfolder named like the relative source folder.
         [Fact]
         public void ExportsZipsAndSumsEachWorkbook()
         {
-            String folder = Path.Combine(src, "Reports"), book = Path.Combine(folder, "book.xlsx"), plain = Path.Combine(folder, "plain.xlsx");
-            String mirror = Path.Combine(dest, "Reports");
+            String folder = Path.Combine(src, "Reports", "src"), book = Path.Combine(folder, "book.xlsx"), plain = Path.Combine(folder, "plain.xlsx");
+            String mirror = Path.Combine(dest, "Reports", "src");
             Directory.CreateDirectory(folder);
             Directory.CreateDirectory(dest);
             String group = Shape("Outer", 90, 90, Shape("A", 20, 10) + Shape("Inner", 30, 40, Shape("B", 5, 5) + Shape("C", 6, 6)));
             Workbook(book, Shape("Box", 100, 50), group);
             Workbook(plain);
             String firstSum = Md5(book);
-            Run(src, dest);
+            Run("src", "dest");
 
             String[] first = Directory.GetFiles(mirror, "*.jpg");
             Assert.All(first, f => Assert.Matches("^book\\.xlsx_[0-9a-f]{8}(-[0-9a-f]{4}){3}-[0-9a-f]{12}\\.jpg$", Path.GetFileName(f)));
@@ -122,7 +124,7 @@ namespace quanedex.Tests
 
             File.Delete(book);
             Workbook(book, Shape("Box", 100, 50), group, Shape("More", 7, 8));
-            Run(src, dest);
+            Run("src", "dest");
 
             String[] second = Directory.GetFiles(mirror, "*.jpg");
             Assert.Equal(7, second.Length);

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System.Security.Cryptography;
 using Ionic.Zip;
 using System.IO;
@@ -27,12 +26,12 @@ namespace quanedex
             }
             MD5CryptoServiceProvider md5Prov = new MD5CryptoServiceProvider();
 
-            Object src ,dest ;
+            String src ,dest ;
             src= System.Environment.GetCommandLineArgs()[1];
             dest = System.Environment.GetCommandLineArgs()[2];
-            System.Diagnostics.Debug.Print(Conversions.ToString(src), dest);
+            System.Diagnostics.Debug.Print(src, dest);
 
-            if (!RecursiveSearch.run(Conversions.ToString(src),Conversions.ToString( dest)))
+            if (!RecursiveSearch.run(src,dest))
             {
                 System.Diagnostics.Debug.WriteLine("abort.end");
                 return;
@@ -42,12 +41,12 @@ namespace quanedex
             try
             {
                 // The "*.xls*" pattern matches both ".xls" and ".xlsx" files.
-                String[] xlsxs = System.IO.Directory.GetFiles(Conversions.ToString(src), "*.xls*", System.IO.SearchOption.AllDirectories);
+                String[] xlsxs = System.IO.Directory.GetFiles(src, "*.xls*", System.IO.SearchOption.AllDirectories);
                 foreach (String xlsx in xlsxs)
                 {
                     // Maps the source file path into the mirrored destination tree; only its
                     // folder part is used.
-                    String in_src =  Strings.Replace(xlsx, Conversions.ToString(src), Conversions.ToString(dest), Count: 1, Compare: CompareMethod.Text);
+                    String in_src =  Strings.Replace(xlsx, src, dest, Count: 1, Compare: CompareMethod.Text);
                     String dest_path = System.IO.Path.GetDirectoryName(in_src);
 
                     // Open and shape export failures are handled inside run, so zipping and

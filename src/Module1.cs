@@ -46,8 +46,8 @@ namespace quanedex
                 {
                     // Maps the source file path into the mirrored destination tree; only its
                     // folder part is used.
-                    String in_src =  Strings.Replace(xlsx, src, dest, Count: 1, Compare: CompareMethod.Text);
-                    String dest_path = System.IO.Path.GetDirectoryName(in_src);
+                    String dest_file =  Strings.Replace(xlsx, src, dest, Count: 1, Compare: CompareMethod.Text);
+                    String dest_path = System.IO.Path.GetDirectoryName(dest_file);
 
                     // Open and shape export failures are handled inside run, so zipping and
                     // checksumming still happen for that file.

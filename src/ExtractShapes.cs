@@ -41,14 +41,13 @@ namespace quanedex
                 xl = new Excel.Application();
             if (main_wb == null )
                 main_wb = xl.Workbooks.Add();
-            String src = in_src;
             Excel.Workbook wb = null;
 
             
             String filename = System.IO.Path.GetFileName(in_src);
              try
             {
-                wb = xl.Workbooks.Open(src, ReadOnly: true);
+                wb = xl.Workbooks.Open(in_src, ReadOnly: true);
                 wb.Activate();
                  ungroup(wb);
                 Int64 i = 0;
